@@ -102,8 +102,8 @@ namespace AltaTo
             else if (s == 1)
             {
                 title.Text = "ตัวเลือกการติดตั้ง";
-                Label l1 = L("", 6, 22); tbTarget = new TextBox(); tbTarget.Text = o.Target; tbTarget.Location = new Point(18, 30); tbTarget.Width = 600; page.Controls.Add(tbTarget);
-                Label l2 = L("", 66, 22); tbData = new TextBox(); tbData.Text = o.Data; tbData.Location = new Point(18, 90); tbData.Width = 600; page.Controls.Add(tbData);
+                Label l1 = L("โฟลเดอร์ติดตั้งโปรแกรม", 6, 22); tbTarget = new TextBox(); tbTarget.Text = o.Target; tbTarget.Location = new Point(18, 30); tbTarget.Width = 600; page.Controls.Add(tbTarget);
+                Label l2 = L("โฟลเดอร์เก็บข้อมูลร้าน", 66, 22); tbData = new TextBox(); tbData.Text = o.Data; tbData.Location = new Point(18, 90); tbData.Width = 600; page.Controls.Add(tbData);
                 cbAuto = new CheckBox { Text = "เริ่มเซิร์ฟเวอร์อัตโนมัติเมื่อเปิดเครื่อง (แนะนำ)", Checked = !o.NoAutostart, Location = new Point(18, 134), Width = 600 };
                 page.Controls.Add(cbAuto);
                 cbFw = new CheckBox { Text = "อนุญาตใน Windows Firewall เฉพาะเครือข่ายในร้าน (พอร์ต " + o.Port + " ระบบพนักงาน, " + (o.Port+1) + " HTTPS, " + (o.Port+3) + " QR สั่งอาหารของลูกค้า)", Checked = !o.NoFirewall, Location = new Point(18, 166), Width = 600 };
