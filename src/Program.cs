@@ -303,8 +303,9 @@ namespace AltaTo
         {
             StringBuilder sb = new StringBuilder();
             // Each argument is wrapped in double quotes and joined with single spaces, so paths
-            // with spaces survive the relaunch.
-            foreach (string x in a) { if (sb.Length > 0) sb.Append(' '); sb.Append('"').Append(x).Append('"'); }
+            // with spaces survive the relaunch; backslashes before a quote or the closing quote are
+            // doubled and quotes escaped, so a folder ending in \ stays one argument.
+            foreach (string x in a) { if (sb.Length > 0) sb.Append(' '); sb.Append('"').Append(Regex.Replace(Regex.Replace(x, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1")).Append('"'); }
             return sb.ToString();
         }
 

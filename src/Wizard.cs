@@ -44,6 +44,8 @@ namespace AltaTo
             btns.Controls.Add(next); btns.Controls.Add(back);
             page = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18) };
             Controls.Add(page); Controls.Add(btns); Controls.Add(head);
+            // The window stays open while the install or uninstall runs, so it is never cut off.
+            FormClosing += delegate(object sender, FormClosingEventArgs e) { if (step == 2) e.Cancel = true; };
             Show(0);
         }
 

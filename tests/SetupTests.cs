@@ -53,6 +53,13 @@ namespace AltaTo.Tests
         }
 
         [Fact]
+        public void ElevatedRelaunchKeepsAFolderEndingInABackslash()
+        {
+            string line = (string)typeof(Program).GetMethod("Quote", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { @"/target=C:\POS\", "/silent" } });
+            Assert.Equal(@"""/target=C:\POS\\"" ""/silent""", line);
+        }
+
+        [Fact]
         public void FreshInstallWritesAppLauncherRegistryTaskRulesAndShortcut()
         {
             Assert.Equal(0, Setup("/silent", "/target=" + target, "/data=" + data, "/port=9100"));
@@ -149,6 +156,9 @@ namespace AltaTo.Tests
             // Mono reads the desktop folder once a process, before this run's HOME was set.
             ((CheckBox)Field(w, "cbSc")).Checked = false;
             Next(w);
+            // Closing the window while it installs is refused.
+            w.Close();
+            Assert.False(w.IsDisposed);
             Assert.Equal("ติดตั้งเสร็จแล้ว", WaitDone(w));
             Assert.Equal("1.2.0-rc.21", Read(target, "app", "version.txt"));
             Assert.Equal("9500", Read(target, "port.txt"));
