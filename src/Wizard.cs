@@ -29,7 +29,7 @@ namespace AltaTo
         public Wizard(Opts opts)
         {
             o = opts;
-            Text = "BK Restaurant POS" + (o.Uninstall ? " — ถอนการติดตั้ง" : " — ติดตั้ง " + Program.Version);
+            Text = Program.AppName + (o.Uninstall ? " — ถอนการติดตั้ง" : " — ติดตั้ง " + Program.Version);
             Font = new Font("Leelawadee UI", 10f);
             ClientSize = new Size(640, 440); FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen; BackColor = Color.White;
@@ -104,8 +104,8 @@ namespace AltaTo
             else if (s == 1)
             {
                 title.Text = "ตัวเลือกการติดตั้ง";
-                Label l1 = L("โฟลเดอร์ติดตั้งโปรแกรม", 6, 22); tbTarget = new TextBox(); tbTarget.Text = o.Target; tbTarget.Location = new Point(18, 30); tbTarget.Width = 600; page.Controls.Add(tbTarget);
-                Label l2 = L("โฟลเดอร์เก็บข้อมูลร้าน", 66, 22); tbData = new TextBox(); tbData.Text = o.Data; tbData.Location = new Point(18, 90); tbData.Width = 600; page.Controls.Add(tbData);
+                L("โฟลเดอร์ติดตั้งโปรแกรม", 6, 22); tbTarget = new TextBox(); tbTarget.Text = o.Target; tbTarget.Location = new Point(18, 30); tbTarget.Width = 600; page.Controls.Add(tbTarget);
+                L("โฟลเดอร์เก็บข้อมูลร้าน", 66, 22); tbData = new TextBox(); tbData.Text = o.Data; tbData.Location = new Point(18, 90); tbData.Width = 600; page.Controls.Add(tbData);
                 cbAuto = new CheckBox { Text = "เริ่มเซิร์ฟเวอร์อัตโนมัติเมื่อเปิดเครื่อง (แนะนำ)", Checked = !o.NoAutostart, Location = new Point(18, 134), Width = 600 };
                 page.Controls.Add(cbAuto);
                 cbFw = new CheckBox { Text = "อนุญาตใน Windows Firewall เฉพาะเครือข่ายในร้าน (พอร์ต " + o.Port + " ระบบพนักงาน, " + (o.Port+1) + " HTTPS, " + (o.Port+3) + " QR สั่งอาหารของลูกค้า)", Checked = !o.NoFirewall, Location = new Point(18, 166), Width = 600 };
@@ -120,11 +120,10 @@ namespace AltaTo
                 next.Enabled = false; next.Text = "รอสักครู่";
                 log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BackColor = Color.FromArgb(246, 244, 239) };
                 page.Controls.Add(log);
-                Action<string> cb = delegate(string line)
+                Program.OnLog = delegate(string line)
                 {
                     try { BeginInvoke(new MethodInvoker(delegate { log.AppendText(line + Environment.NewLine); })); } catch { }
                 };
-                Program.OnLog = cb;
                 var t = new Thread(delegate()
                 {
                     int rc;
