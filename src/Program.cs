@@ -91,7 +91,7 @@ namespace AltaTo
             if (!ha && !hb) return 0;
             if (!ha) return 1;   // no suffix = release = higher than any suffix
             if (!hb) return -1;
-            // PREREL: SemVer 11.3 compare — numeric identifiers compare numerically, string identifiers ASCII,
+            // SemVer 11.3 compare — numeric identifiers compare numerically, string identifiers ASCII,
             // numeric < string; the longer part wins when all shared fields are equal
             // (rc.10 must beat rc.2).
             string[] sa = pa[1].Split('.'), sb = pb[1].Split('.');
